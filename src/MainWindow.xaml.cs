@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -15,7 +16,7 @@ public partial class MainWindow : Window
         InitializeComponent();
     }
 
-    private string SelectFolder()
+    private string SelectFolder(string currentFolder)
     {
         var dialog = new WinForms.FolderBrowserDialog();
 
@@ -24,19 +25,18 @@ public partial class MainWindow : Window
             return dialog.SelectedPath;
         }
 
-        // An empty string means the dialog was cancelled; the caller still writes it into the text
-        // box.
-        return "";
+        // A cancelled dialog keeps the folder already in the text box.
+        return currentFolder;
     }
 
     private void SelectInputFolder(object sender, RoutedEventArgs e)
     {
-        InputFolderBox.Text = SelectFolder();
+        InputFolderBox.Text = SelectFolder(InputFolderBox.Text);
     }
 
     private void SelectOutputFolder(object sender, RoutedEventArgs e)
     {
-        OutputFolderBox.Text = SelectFolder();
+        OutputFolderBox.Text = SelectFolder(OutputFolderBox.Text);
     }
 
     private void Log(string message)
@@ -56,9 +56,17 @@ public partial class MainWindow : Window
             return;
         }
 
-        // Creates the output folder before any file is written; an empty output path throws here
-        // and ends the click handler.
-        Directory.CreateDirectory(output);
+        // Creates the output folder before any file is written; an empty or invalid output path is
+        // reported instead of escaping the click handler.
+        try
+        {
+            Directory.CreateDirectory(output);
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show($"出力フォルダを作成できません: {ex.Message}");
+            return;
+        }
 
         string[] files = Directory.GetFiles(input, "*.json");
 
@@ -67,6 +75,10 @@ public partial class MainWindow : Window
             MessageBox.Show("JSON ファイルが見つかりません");
             return;
         }
+
+        // Output files already written in this conversion, so that notes of the same day do not
+        // overwrite each other.
+        var usedFiles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         foreach (var file in files)
         {
@@ -129,11 +141,8 @@ public partial class MainWindow : Window
                             Directory.CreateDirectory(folder);
 
                             string outputFile =
-                                Path.Combine(folder, $"{dateOnly}.txt");
+                                UniqueOutputFile(usedFiles, folder, dateOnly);
 
-                            // The file name is only the date, so two notes created on the same
-                            // local day under the same label overwrite each other, and the last
-                            // one processed wins.
                             File.WriteAllText(outputFile, text);
 
                             File.SetCreationTime(outputFile, localTime);
@@ -146,7 +155,7 @@ public partial class MainWindow : Window
                 else
                 {
                     string outputFile =
-                        Path.Combine(output, $"{dateOnly}.txt");
+                        UniqueOutputFile(usedFiles, output, dateOnly);
 
                     File.WriteAllText(outputFile, text);
 
@@ -163,6 +172,20 @@ public partial class MainWindow : Window
         }
 
         Log("=== 完了 ===");
+    }
+
+    // The first note of a day in a folder gets yyyy-MM-dd.txt, later ones in the same conversion
+    // get yyyy-MM-dd_2.txt, yyyy-MM-dd_3.txt, and so on.
+    private static string UniqueOutputFile(HashSet<string> usedFiles, string folder, string dateOnly)
+    {
+        string outputFile = Path.Combine(folder, $"{dateOnly}.txt");
+
+        for (int number = 2; !usedFiles.Add(Path.GetFullPath(outputFile)); number++)
+        {
+            outputFile = Path.Combine(folder, $"{dateOnly}_{number}.txt");
+        }
+
+        return outputFile;
     }
 
     private static bool IsInsideFolder(string baseFolder, string path)
