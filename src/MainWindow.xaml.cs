@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Windows;
@@ -232,6 +233,10 @@ public partial class MainWindow : Window
             html,
             @"<.*?>",
             string.Empty);
+
+        // Decodes entities such as &amp; and &lt; only after the tags are gone, so that an encoded
+        // "<" stays text instead of being removed as a tag.
+        html = WebUtility.HtmlDecode(html);
 
         // Collapses runs of blank lines, including whitespace-only ones, into a single empty line.
         html = Regex.Replace(
