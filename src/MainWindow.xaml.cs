@@ -96,14 +96,11 @@ public partial class MainWindow : Window
                     text = StripHtml(htmlElement.GetString() ?? "");
                 }
 
-                JsonElement createdTimestampElement =
-                    root.GetProperty("createdTimestampUsec");
-
                 // The field holds microseconds since the Unix epoch; dividing by 1000 gives
                 // milliseconds, e.g. 1700000000123456 becomes 1700000000123. A missing or
                 // non-numeric value throws and the note is logged as an error.
                 long createdTimestampUsec =
-                    createdTimestampElement.GetInt64();
+                    root.GetProperty("createdTimestampUsec").GetInt64();
 
                 DateTimeOffset createdTime =
                     DateTimeOffset.FromUnixTimeMilliseconds(
